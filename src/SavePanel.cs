@@ -280,7 +280,7 @@ namespace KongmingEditor {
             lblInfo.ForeColor = c;
         }
 
-        void StyleGrid(DataGridView g) {
+        internal static void StyleGrid(DataGridView g) {
             g.Dock = DockStyle.Fill;
             g.AllowUserToAddRows = false;
             g.AllowUserToDeleteRows = false;
@@ -304,7 +304,7 @@ namespace KongmingEditor {
         /// Sorting is turned off, so row order always stays in unit order. Text columns are
         /// left-aligned and numeric ones right-aligned.
         /// </summary>
-        void AddCol(DataGridView g, string name, string header, int width) {
+        internal static void AddCol(DataGridView g, string name, string header, int width) {
             DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn();
             c.Name = name;
             c.HeaderText = header;
