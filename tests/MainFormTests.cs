@@ -211,6 +211,12 @@ namespace KongmingEditor
             SavePanel p = Get<SavePanel>(f, "savePanel");
             Assert.Equal(512, Get<DataGridView>(p, "grid").Rows.Count);
             Assert.False(p.HasUnsavedSave());
+
+            Get<SaveGame>(p, "sg").Money = 2000;
+            var e = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            Assert.Equal(new[] { "还没保存" }, Answer(() => Call(f, "OnFormClosing", e), DialogResult.Yes));
+            Assert.Equal(2000 & 0xFF, File.ReadAllBytes(Path.Combine(d, "SAVE01.e2s"))[SaveGame.OFF_MONEY]);
+            Assert.Single(Directory.GetFiles(d, "*.bak"));
         }
     }
 }
