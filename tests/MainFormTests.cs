@@ -55,14 +55,14 @@ namespace KongmingEditor
             return f;
         }
 
-        static void Type(MainForm f, string grid, int row, string col, object value)
+        static void Type(Control f, string grid, int row, string col, object value)
         {
             DataGridView g = Get<DataGridView>(f, grid);
             g.Rows[row].Cells[col].Value = value;
             Call(g, "OnCellEndEdit", new DataGridViewCellEventArgs(g.Columns[col].Index, row));
         }
 
-        static void DoubleClick(MainForm f, string grid, int row, string col)
+        static void DoubleClick(Control f, string grid, int row, string col)
         {
             DataGridView g = Get<DataGridView>(f, grid);
             Call(g, "OnCellDoubleClick", new DataGridViewCellEventArgs(g.Columns[col].Index, row));
@@ -213,10 +213,14 @@ namespace KongmingEditor
             Assert.False(p.HasUnsavedSave());
 
             Get<SaveGame>(p, "sg").Money = 2000;
+            Type(p, "grid", 9, "att", 77);
+            Answer(() => DoubleClick(p, "grid", 9, "type"), pick: 5);
             var e = new FormClosingEventArgs(CloseReason.UserClosing, false);
             Assert.Equal(new[] { "还没保存" }, Answer(() => Call(f, "OnFormClosing", e), DialogResult.Yes));
             Assert.Equal(2000 & 0xFF, File.ReadAllBytes(Path.Combine(d, "SAVE01.e2s"))[SaveGame.OFF_MONEY]);
             Assert.Single(Directory.GetFiles(d, "*.bak"));
+            SaveUnit u = SaveGame.Load(Path.Combine(d, "SAVE01.e2s")).Units[9];
+            Assert.Equal(new[] { 77, 5 }, new[] { u.Att, u.Type });
         }
     }
 }
