@@ -57,6 +57,7 @@ namespace KongmingEditor {
             // 第 1 行：读取
             TableLayoutPanel r1 = new TableLayoutPanel();
             r1.Dock = DockStyle.Fill;
+            r1.Margin = Padding.Empty;
             r1.Height = 46;
             r1.Padding = new Padding(10, 10, 10, 4);
             r1.ColumnCount = 5;
