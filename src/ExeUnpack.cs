@@ -236,6 +236,7 @@ namespace KongmingEditor
             {
                 TerminateProcess(pi.hProcess, 0);
                 CloseHandle(pi.hProcess);
+                CloseHandle(pi.hThread);
                 throw new Exception("无法打开游戏进程");
             }
 
