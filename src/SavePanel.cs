@@ -491,13 +491,14 @@ namespace KongmingEditor {
                 string[] units = new string[40];
                 for (int i = 0; i < 40; i++) units[i] = i + " " + GameFile.UnitNameOf(i);
                 int sel = (u.Type >= 0 && u.Type < 40) ? u.Type : 0;
-                ChoiceDialog dlg = new ChoiceDialog("设置 " + sg.CharName(u.Id) + " 的兵种", units, sel);
-                if (dlg.ShowDialog(this) == DialogResult.OK) {
-                    // The status line reads u.Type after the row refresh, so it names the type
-                    // that is now held on the unit.
-                    sg.SetUnitField(u.Id, "type", dlg.SelectedValue);
-                    SetRow(grid.Rows[e.RowIndex], u);
-                    SetStatus("兵种已改为 " + GameFile.UnitNameOf(u.Type) + "，点「保存存档」写入。", Color.FromArgb(0, 110, 0));
+                using (ChoiceDialog dlg = new ChoiceDialog("设置 " + sg.CharName(u.Id) + " 的兵种", units, sel)) {
+                    if (dlg.ShowDialog(this) == DialogResult.OK) {
+                        // The status line reads u.Type after the row refresh, so it names the type
+                        // that is now held on the unit.
+                        sg.SetUnitField(u.Id, "type", dlg.SelectedValue);
+                        SetRow(grid.Rows[e.RowIndex], u);
+                        SetStatus("兵种已改为 " + GameFile.UnitNameOf(u.Type) + "，点「保存存档」写入。", Color.FromArgb(0, 110, 0));
+                    }
                 }
             } else if (col == "items") {
                 // The item picker needs the item table from sg.Data. Without it the dialog is not
@@ -509,12 +510,13 @@ namespace KongmingEditor {
                 }
                 // The dialog receives the full item table and the unit's current slots. On OK its
                 // Values are written back through SetUnitItems.
-                ItemSlotsDialog dlg = new ItemSlotsDialog("设置 " + sg.CharName(u.Id) + " 的随身物品（存档内）",
-                    sg.Data.Items, u.Items);
-                if (dlg.ShowDialog(this) == DialogResult.OK) {
-                    sg.SetUnitItems(u.Id, dlg.Values);
-                    SetRow(grid.Rows[e.RowIndex], u);
-                    SetStatus("随身物品已修改，点「保存存档」写入。", Color.FromArgb(0, 110, 0));
+                using (ItemSlotsDialog dlg = new ItemSlotsDialog("设置 " + sg.CharName(u.Id) + " 的随身物品（存档内）",
+                    sg.Data.Items, u.Items)) {
+                    if (dlg.ShowDialog(this) == DialogResult.OK) {
+                        sg.SetUnitItems(u.Id, dlg.Values);
+                        SetRow(grid.Rows[e.RowIndex], u);
+                        SetStatus("随身物品已修改，点「保存存档」写入。", Color.FromArgb(0, 110, 0));
+                    }
                 }
             }
         }
