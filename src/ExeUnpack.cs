@@ -262,26 +262,26 @@ namespace KongmingEditor
                 // three must pass in the same round before 12 seconds run out.
                 while ((DateTime.Now - t0).TotalSeconds < MaxWaitSec)
                 {
-                    if (!ReadAt(h, TextStart, code, 0, code.Length)) { System.Threading.Thread.Sleep(2); continue; }
-                    if (code[0] != 0x55 || code[1] != 0x8B || code[2] != 0xEC) { System.Threading.Thread.Sleep(2); continue; }
+                    if (!ReadAt(h, TextStart, code, 0, code.Length)) { Thread.Sleep(2); continue; }
+                    if (code[0] != 0x55 || code[1] != 0x8B || code[2] != 0xEC) { Thread.Sleep(2); continue; }
 
-                    if (!ReadAt(h, 0x4EB70, eip, 0, eip.Length)) { System.Threading.Thread.Sleep(2); continue; }
+                    if (!ReadAt(h, 0x4EB70, eip, 0, eip.Length)) { Thread.Sleep(2); continue; }
                     bool stubGone = true;
                     for (int i = 0; i < eip.Length; i++)
                         if (eip[i] > 0x28) { stubGone = false; break; }
-                    if (!stubGone) { System.Threading.Thread.Sleep(2); continue; }
+                    if (!stubGone) { Thread.Sleep(2); continue; }
 
-                    if (!ReadAt(h, TextStart, buf, 0, TextSize)) { System.Threading.Thread.Sleep(2); continue; }
+                    if (!ReadAt(h, TextStart, buf, 0, TextSize)) { Thread.Sleep(2); continue; }
 
                     // 连续读两次，确认稳定（防止读到解壳尚未完成的中间态）
-                    if (!ReadAt(h, 0x1000, buf2, 0, TextSize)) { System.Threading.Thread.Sleep(2); continue; }
+                    if (!ReadAt(h, TextStart, buf2, 0, TextSize)) { Thread.Sleep(2); continue; }
                     // The first byte that differs between the two reads makes the loop sleep and
                     // try again.
                     bool same = true;
                     for (int i = 0; i < TextSize; i++)
                         if (buf[i] != buf2[i]) { same = false; break; }
                     if (same) { unpacked = true; break; }
-                    System.Threading.Thread.Sleep(2);
+                    Thread.Sleep(2);
                 }
                 if (!unpacked)
                     throw new Exception("等了 " + MaxWaitSec + " 秒没等到解壳完成（可能这个 exe 不是 PECompact 加壳，或者入口点/版本不一样）。");
@@ -291,7 +291,7 @@ namespace KongmingEditor
                 if (extraWaitMs > 0)
                 {
                     log("   （再等 " + extraWaitMs + " 毫秒，让游戏把初始化跑完）");
-                    System.Threading.Thread.Sleep(extraWaitMs);
+                    Thread.Sleep(extraWaitMs);
                 }
 
                 image = new byte[ImageSize];
@@ -327,8 +327,8 @@ namespace KongmingEditor
             // The 16-bit value at e_lfanew + 0x14 is the PE SizeOfOptionalHeader field. secTbl
             // therefore lands after the 4-byte signature, the 20-byte file header and the optional
             // header, which is where the section table begins.
-            int numSec = BitConverter.ToUInt16(image, e_lfanew + 0x14);
-            int secTbl = e_lfanew + 0x18 + numSec;
+            int optHdrSize = BitConverter.ToUInt16(image, e_lfanew + 0x14);
+            int secTbl = e_lfanew + 0x18 + optHdrSize;
 
             // In the 32-bit optional header, which starts at e_lfanew + 0x18, AddressOfEntryPoint,
             // SizeOfImage and SizeOfHeaders sit at offsets 0x10, 0x38 and 0x3C.

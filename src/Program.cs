@@ -57,7 +57,7 @@ namespace KongmingEditor
             string outPath = null;
             try
             {
-                outPath = ExeUnpack.Unpack(path, 296054, say);
+                outPath = ExeUnpack.Unpack(path, ExeUnpack.DefaultOep, say);
                 say("⑥ 校验解密产物（用修改器自己的识别逻辑读一遍）…");
                 var g = GameFile.Load(outPath);
                 say("   已识别：" + System.IO.Path.GetFileName(outPath) + "（" + g.Raw.Length + " 字节）"
