@@ -36,7 +36,7 @@ namespace KongmingEditor
         /// Each element holds one raw slot byte, an item id. Any value of ITEM_COUNT or more, such
         /// as 0xFF, is treated as an empty slot.
         /// </summary>
-        public int[] Items = new int[15];
+        public int[] Items = new int[DataFile.ITEM_SLOTS];
 
         public int ItemCount
         {

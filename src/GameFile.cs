@@ -262,13 +262,13 @@ namespace KongmingEditor
             "坚固","强阵","对策","回归","升格","封策"
         };
 
-        public int[] MagicRange = new int[48];
-        public int[] MagicCost = new int[48];
+        public int[] MagicRange = new int[MagicCount];
+        public int[] MagicCost = new int[MagicCount];
         /// <summary>
         /// Indexed [unit, strategy] here, while the file stores the table strategy-major at
         /// OffUnitMagic + strategy*40 + unit.
         /// </summary>
-        public int[,] UnitMagic = new int[40, 48];   // 兵种×策略的学习等级（0 = 不会）
+        public int[,] UnitMagic = new int[40, MagicCount];   // 兵种×策略的学习等级（0 = 不会）
         public Unit[] Units = new Unit[40];
 
         /// <summary>
@@ -403,10 +403,10 @@ namespace KongmingEditor
             EquipTableOk = false;
             // 25 equipment rows × 40 units = 1000 bytes; a failure here only turns off equipment
             // editing.
-            if (OffEquip + 1000 <= Raw.Length)
+            if (OffEquip + EquipPatch.EquipTableLen <= Raw.Length)
             {
                 EquipTableOk = true;
-                for (int i = 0; i < 1000; i++)
+                for (int i = 0; i < EquipPatch.EquipTableLen; i++)
                     if (Raw[OffEquip + i] > 1) { EquipTableOk = false; break; }
             }
 
@@ -421,7 +421,7 @@ namespace KongmingEditor
             for (int i = 0; i < 40; i++) if (Raw[OffMove + i] != 0) anyMove = true;
             if (!anyMove) throw new Exception("移动力数据校验失败：可能选错了文件。");
 
-            if (OffAttRange + 40 > Raw.Length || OffUnitMagic + 48 * 40 > Raw.Length)
+            if (OffAttRange + 40 > Raw.Length || OffUnitMagic + MagicCount * 40 > Raw.Length)
                 throw new Exception("策略/攻击范围数据超出文件范围，版本可能不符。");
             for (int i = 0; i < 40; i++) if (Raw[OffAttRange + i] > 7)
                     throw new Exception("攻击范围数据校验失败：可能选错了文件或版本不同。");

@@ -30,7 +30,7 @@ namespace KongmingEditor
         public int Type;        // 兵种编号
         public int Lvl;         // 等级
         public int Exp;         // 经验
-        public int[] Items = new int[15];
+        public int[] Items = new int[SaveGame.SLOTS];
     }
 
     // -------------------------- 存档文件（.E2S） --------------------------

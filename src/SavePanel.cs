@@ -378,7 +378,7 @@ namespace KongmingEditor {
             loading = true;
             grid.Rows.Clear();
             if (sg != null) {
-                for (int i = 0; i < 512; i++) {
+                for (int i = 0; i < SaveGame.COUNT; i++) {
                     int r = grid.Rows.Add();
                     SetRow(grid.Rows[r], sg.Units[i]);
                 }
